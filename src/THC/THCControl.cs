@@ -902,7 +902,7 @@ namespace ZennoRix.THC
         /// </summary>
         /// <param name="packet"></param>
         /// <returns></returns>
-        static private byte[] SetChecksum(byte[] packet)
+        static internal byte[] SetChecksum(byte[] packet)
         {
             packet[6] = 0;
             packet[6] = (byte)(256 - ComputeChecksum(packet));
@@ -951,7 +951,7 @@ namespace ZennoRix.THC
         /// <param name="packetsize"></param>
         /// <param name="endpoint"></param>
         /// <returns></returns>
-        static private ZennoRix.Devices.IPDevDescr BuildIPDevDescr(byte[] packet, int packetsize, EndPoint endpoint)
+        static internal ZennoRix.Devices.IPDevDescr BuildIPDevDescr(byte[] packet, int packetsize, EndPoint endpoint)
         {
             FlashVer version;
             UInt32 serial;
