@@ -609,6 +609,17 @@ namespace ZennoRix.THC
             Log("Getting calibration");
             SendPacket(CreateCalibrationGetPacket(TableNumber));
         }
+
+        /// <summary>
+        /// Send calibration table
+        /// </summary>
+        /// <param name="a_table"></param>
+        /// <param name="TableNumber"></param>
+        public void SendCalibrationTablePacket(THCCalTable a_table, uint TableNumber)
+        {
+            Log("Setting calibration table");
+            SendPacketRepeated(CreateTableWrightPacket(a_table.GetPacketData(), TableNumber));
+        }
         #endregion
         #region PacketCreationFunctions
 
