@@ -241,7 +241,7 @@ namespace ZennoRix.THC
                         s[i].Bind(ep);
                         s[i].EnableBroadcast = true;
                         s[i].Blocking = false;
-                        s[i].SendTo(date, new IPEndPoint(IPAddress.Broadcast, 32453));
+                        s[i].SendTo(date, new IPEndPoint(IPAddress.Broadcast, THCConstants.cADCPort));
                     }
                     else
                         s[i] = null;
@@ -266,7 +266,7 @@ namespace ZennoRix.THC
                 try
                 {
                     int num;
-                    EndPoint ep = new IPEndPoint(IPAddress.Any, 32453);
+                    EndPoint ep = new IPEndPoint(IPAddress.Any, THCConstants.cADCPort);
                     while ((num = s[i].ReceiveFrom(buf, ref ep)) != 0)
                     {
                         d = BuildIPDevDescr(buf, num, ep);
@@ -374,7 +374,7 @@ namespace ZennoRix.THC
             try
             {
                 state = ConnectionState.Connecting;
-                device.Connect(DestIP, 32453);
+                device.Connect(DestIP, THCConstants.cADCPort);
 
                 UDPReaderDelegate reader = new UDPReaderDelegate(UDPReaderProc);
                 asyncresult = reader.BeginInvoke(this, null, null);
@@ -635,31 +635,31 @@ namespace ZennoRix.THC
             switch (a_command)
             {
                 case Commands.CMD_SET_VOLTAGE:
-                    packetsize = sizeof(float) * 3 + 8; //3*float + 8
+                    packetsize = THCConstants.cVoltagePackSize;
                     break;
                 case Commands.CMD_DISCOVER:
-                    packetsize = 8;
+                    packetsize = THCConstants.cDiscoverPackSize;
                     break;
                 case Commands.CMD_SUBSCRIBE:
-                    packetsize = 16;
+                    packetsize = THCConstants.cSubscribePackSize;
                     break;
                 case Commands.CMD_UNSUBSCRIBE:
-                    packetsize = 16;
+                    packetsize = THCConstants.cSubscribePackSize;
                     break;
                 case Commands.CMD_CALIBRATION:
-                    packetsize = 12;
+                    packetsize = THCConstants.cCalibrationPackSize;
                     break;
                 case Commands.CMD_CONTROL:
-                    packetsize = 16;
+                    packetsize = THCConstants.cControlPackSize;
                     break;
                 case Commands.CMD_CHANGE_IP:
-                    packetsize = 24;
+                    packetsize = THCConstants.cChangeIPPackSize;
                     break;
                 case Commands.CMD_BOOTLOADER:
-                    packetsize = 12;
+                    packetsize = THCConstants.cBootloaderPackSize;
                     break;
                 case Commands.CMD_CALIBRATION_GET:
-                    packetsize = 8;
+                    packetsize = THCConstants.cCalibrationGetPackSize;
                     break;
                 case Commands.CMD_CALIBRATION_TAB_SET:
                 default:
@@ -667,7 +667,7 @@ namespace ZennoRix.THC
             }
 
             SendData = new byte[packetsize];
-            Convertor.UInt32ToArray(0x57433246, SendData, 0);
+            Convertor.UInt32ToArray(THCConstants.cTHCSignature, SendData, 0);
             SendData[4] = (byte)a_command;
             SendData[5] = (byte)packetsize;
 
@@ -881,8 +881,8 @@ namespace ZennoRix.THC
             packetsize = (sizeof(UInt16) * 2) + sizeof(UInt32) + ((Array)a_table_data).Length;
 
             SendData = new byte[packetsize];
-            Convertor.UInt32ToArray(0x57433246, SendData, 0);
-            SendData[4] = 0x07;
+            Convertor.UInt32ToArray(THCConstants.cTHCSignature, SendData, 0);
+            SendData[4] = (byte)Commands.CMD_CALIBRATION_TAB_SET;
             SendData[5] = (byte)packetsize;
 
             SendData[7] = (byte)(TableNumber & 3);
@@ -924,7 +924,7 @@ namespace ZennoRix.THC
         static private void SendRawPacket(byte[] o)
         {
             CommUDP rsrc = new CommUDP();
-            rsrc.send_bcast(SetChecksum(o), (UInt16)32453);
+            rsrc.send_bcast(SetChecksum(o), THCConstants.cADCPort);
         }
 
         private void SendPacket(byte[] o)
@@ -944,7 +944,7 @@ namespace ZennoRix.THC
         static private void SendToDevice(byte[] o, IPDevDescr a_device)
         {
             IPEndPoint ep;
-            ep = new IPEndPoint(a_device.Address, 32453);
+            ep = new IPEndPoint(a_device.Address, THCConstants.cADCPort);
             new UdpClient().Send(SetChecksum(o), o.Length, ep);
         }
 
@@ -973,11 +973,11 @@ namespace ZennoRix.THC
             {
                 return null;
             }
-            else if (packetsize != 24)
+            else if (packetsize != THCConstants.cIdentPackSize)
             {
                 return null;
             }
-            else if (Convertor.ToUInt32(packet, 0) != 0x57433246)
+            else if (Convertor.ToUInt32(packet, 0) != THCConstants.cTHCSignature)
             {
                 return null;
             }
@@ -1009,15 +1009,15 @@ namespace ZennoRix.THC
         /// <returns></returns>
         private THCData CreateTHCPacket(byte[] packet)
         {
-            if(packet.Length < 20)
+            if(packet.Length < THCConstants.cMeasurementPackSize)
             {
                 return null;
             }
-            else if(Convertor.ToUInt32(packet, 0) != 0x57433246)
+            else if(Convertor.ToUInt32(packet, 0) != THCConstants.cTHCSignature)
             {
                 return null;
             }
-            else if(Convertor.ToUInt32(packet, 4) == 0xFFFFFFFF)
+            else if(Convertor.ToUInt32(packet, 4) == THCConstants.cCalibrationDataMarker)
             {
                 return null;
             }
@@ -1035,11 +1035,11 @@ namespace ZennoRix.THC
         /// <returns></returns>
         private THCCalibrationData CreateTHCCalibrationData(byte[] packet)
         {
-            if(Convertor.ToUInt32(packet, 0) != 0x57433246)
+            if(Convertor.ToUInt32(packet, 0) != THCConstants.cTHCSignature)
             {
                 return null;
             }
-            else if(Convertor.ToUInt32(packet, 4) != 0xFFFFFFFF)
+            else if(Convertor.ToUInt32(packet, 4) != THCConstants.cCalibrationDataMarker)
             {
                 return null;
             }

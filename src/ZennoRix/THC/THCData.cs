@@ -57,7 +57,7 @@ namespace ZennoRix.THC
 
             MoveDOWN = (data & 131072) != 0;
 
-            if (packet.Length > 20)
+            if (packet.Length > THCConstants.cMeasurementPackSize)
             {
                 uint C2Val = ReadUInt32(packet, 16);
                 CurrentMinRAW = (uint)(C2Val & 4095);
