@@ -22,7 +22,7 @@ namespace ZennoRix.THC
 				{
 					dev_to_search = m_dev_to_search;
 				}
-				device_found = (IPDevDescr)THCControl.SearchDevice(dev_to_search, m_logger);
+				device_found = THCControl.SearchDevice(dev_to_search, m_logger);
 				lock (m_obj_bgnd)
 				{
 					m_found_device = device_found;

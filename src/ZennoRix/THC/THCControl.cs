@@ -68,7 +68,7 @@ namespace ZennoRix.THC
         private ConnectionState state;
         private IAsyncResult asyncresult;
         private THCLogger logger;
-        private System.Threading.Thread instance_thread;
+        private Thread instance_thread;
 
         /// <summary>
         /// Constructor
@@ -158,8 +158,7 @@ namespace ZennoRix.THC
         {
             try
             {
-                THCData data;
-                data = CreateTHCPacket(packet);
+                THCData data = CreateTHCPacket(packet);
                 if(null!=data)
                 {
                     if (logger != null)
@@ -171,8 +170,7 @@ namespace ZennoRix.THC
                 }
                 else
                 {
-                    THCCalibrationData calibration;
-                    calibration = CreateTHCCalibrationData(packet);
+                    THCCalibrationData calibration = CreateTHCCalibrationData(packet);
                     if(null!=calibration)
                     {
                         if (logger != null)
@@ -183,8 +181,7 @@ namespace ZennoRix.THC
                     }
                     else
                     {
-                        ZennoRix.Devices.IPDevDescr ident;
-                        ident = BuildIPDevDescr(packet, packet.Length, sender);
+                        IPDevDescr ident = BuildIPDevDescr(packet, packet.Length, sender);
 
                         if (ident != null)
                         {
@@ -216,32 +213,29 @@ namespace ZennoRix.THC
         /// Search active devices in network
         /// </summary>
         /// <returns></returns>
-        static public ZennoRix.Devices.IPDevDescr[] DiscoverDevices()
+        static public IPDevDescr[] DiscoverDevices()
         {
-            List<ZennoRix.Devices.DevDescr> l = DiscoveryUDP.Search(DevFamily.THC);
+            List<DevDescr> l = DiscoveryUDP.Search(DevFamily.THC);
 
             IPHostEntry ipHostInfo = Dns.GetHostEntry(Dns.GetHostName());
             Socket[] s = new Socket[ipHostInfo.AddressList.Length];
 
-            int i;
+            int i = 0;
 
-            i = 0;
-
-            byte[] date = CreateDiscoveryPacket();
-            date = SetChecksum(date);
+            byte[] data = SetChecksum(CreateDiscoveryPacket());
 
             try
             {
                 foreach (IPAddress ip in ipHostInfo.AddressList)
                 {
-                    if (ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
+                    if (ip.AddressFamily == AddressFamily.InterNetwork)
                     {
-                        s[i] = new Socket(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp);
+                        s[i] = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                         EndPoint ep = new IPEndPoint(ip, 0);
                         s[i].Bind(ep);
                         s[i].EnableBroadcast = true;
                         s[i].Blocking = false;
-                        s[i].SendTo(date, new IPEndPoint(IPAddress.Broadcast, THCConstants.cADCPort));
+                        s[i].SendTo(data, new IPEndPoint(IPAddress.Broadcast, THCConstants.cADCPort));
                     }
                     else
                         s[i] = null;
@@ -306,11 +300,11 @@ namespace ZennoRix.THC
         /// <param name="a_device"></param>
         /// <param name="a_logger"></param>
         /// <returns></returns>
-        static public ZennoRix.Devices.IPDevDescr SearchDevice(ZennoRix.Devices.DevDescr a_device, THCLogger a_logger)
+        static public IPDevDescr SearchDevice(DevDescr a_device, THCLogger a_logger)
         {
-            ZennoRix.Devices.IPDevDescr[] l = DiscoverDevices();
+            IPDevDescr[] l = DiscoverDevices();
 
-            ZennoRix.Devices.IPDevDescr d;
+            IPDevDescr d;
             for (int i = 0; i < l.Length; i++)
             {
                 d = l[i];
@@ -334,7 +328,7 @@ namespace ZennoRix.THC
         /// </summary>
         /// <param name="a_device"></param>
         /// <returns></returns>
-        static public ZennoRix.Devices.IPDevDescr SearchDevice(DevDescr a_device)
+        static public IPDevDescr SearchDevice(DevDescr a_device)
         {
             return SearchDevice(a_device, null);
         }
@@ -346,11 +340,11 @@ namespace ZennoRix.THC
         /// Connect UDP to device with specified description
         /// </summary>
         /// <param name="device"></param>
-        public void Connect(ZennoRix.Devices.DevDescr device)
+        public void Connect(DevDescr device)
         {
             if (logger != null)
                 logger.AddString("Connecting to device " + device.ToString());
-            ZennoRix.Devices.IPDevDescr d = SearchDevice(device);
+            IPDevDescr d = SearchDevice(device);
             if (d == null)
             {
                 return;
@@ -395,9 +389,8 @@ namespace ZennoRix.THC
         /// </summary>
         private void SendDiscoveryPacket()
         {
-            byte[] b;
             Log("send discovery");
-            b = CreateDiscoveryPacket();
+            byte[] b = CreateDiscoveryPacket();
             device.Send(SetChecksum(b), b.Length);
         }
 
@@ -618,7 +611,7 @@ namespace ZennoRix.THC
         public void SendCalibrationTablePacket(THCCalTable a_table, uint TableNumber)
         {
             Log("Setting calibration table");
-            SendPacketRepeated(CreateTableWrightPacket(a_table.GetPacketData(), TableNumber));
+            SendPacketRepeated(CreateTableWritePacket(a_table.GetPacketData(), TableNumber));
         }
         #endregion
         #region PacketCreationFunctions
@@ -663,7 +656,7 @@ namespace ZennoRix.THC
                     break;
                 case Commands.CMD_CALIBRATION_TAB_SET:
                 default:
-                    throw new System.Exception("Bad command");
+                    throw new Exception("Bad command");
             }
 
             SendData = new byte[packetsize];
@@ -680,9 +673,7 @@ namespace ZennoRix.THC
         /// <returns></returns>
         static public byte[] CreateDiscoveryPacket()
         {
-            byte[] SendData = CreateBasicPacket(Commands.CMD_DISCOVER);
-
-            return SendData;
+            return CreateBasicPacket(Commands.CMD_DISCOVER);
         }
 
         /// <summary>
@@ -770,11 +761,11 @@ namespace ZennoRix.THC
         /// </summary>
         /// <param name="a_device"></param>
         /// <returns></returns>
-        static private byte[] CreateBootloaderPacket(object a_device)
+        static private byte[] CreateBootloaderPacket(IPDevDescr a_device)
         {
             byte[] SendData = CreateBasicPacket(Commands.CMD_BOOTLOADER);
 
-            Convertor.UInt32ToArray(((DevDescr)a_device).Serial, SendData, 8);
+            Convertor.UInt32ToArray(a_device.Serial, SendData, 8);
 
             return SendData;
         }
@@ -868,17 +859,17 @@ namespace ZennoRix.THC
         }
 
         /// <summary>
-        /// Create table wright packet
+        /// Create table write packet
         /// </summary>
         /// <param name="a_table_data"></param>
         /// <param name="TableNumber"></param>
         /// <returns></returns>
-        static private byte[] CreateTableWrightPacket(object a_table_data, uint TableNumber)
+        static private byte[] CreateTableWritePacket(byte[] a_table_data, uint TableNumber)
         {
             int packetsize;
             byte[] SendData;
 
-            packetsize = (sizeof(UInt16) * 2) + sizeof(UInt32) + ((Array)a_table_data).Length;
+            packetsize = (sizeof(UInt16) * 2) + sizeof(UInt32) + a_table_data.Length;
 
             SendData = new byte[packetsize];
             Convertor.UInt32ToArray(THCConstants.cTHCSignature, SendData, 0);
@@ -887,7 +878,7 @@ namespace ZennoRix.THC
 
             SendData[7] = (byte)(TableNumber & 3);
 
-            Array.Copy((Array)a_table_data, 0, SendData, (sizeof(UInt16) * 2) + sizeof(UInt32), ((Array)a_table_data).Length);
+            Array.Copy(a_table_data, 0, SendData, (sizeof(UInt16) * 2) + sizeof(UInt32), a_table_data.Length);
 
             return SendData;
         }
@@ -923,8 +914,7 @@ namespace ZennoRix.THC
         #region low_level_net
         static private void SendRawPacket(byte[] o)
         {
-            CommUDP rsrc = new CommUDP();
-            rsrc.send_bcast(SetChecksum(o), THCConstants.cADCPort);
+            new CommUDP().send_bcast(SetChecksum(o), THCConstants.cADCPort);
         }
 
         private void SendPacket(byte[] o)
@@ -943,8 +933,7 @@ namespace ZennoRix.THC
         #region low_level_internal
         static private void SendToDevice(byte[] o, IPDevDescr a_device)
         {
-            IPEndPoint ep;
-            ep = new IPEndPoint(a_device.Address, THCConstants.cADCPort);
+            IPEndPoint ep = new IPEndPoint(a_device.Address, THCConstants.cADCPort);
             new UdpClient().Send(SetChecksum(o), o.Length, ep);
         }
 
@@ -962,7 +951,7 @@ namespace ZennoRix.THC
         /// <param name="packetsize"></param>
         /// <param name="endpoint"></param>
         /// <returns></returns>
-        static internal ZennoRix.Devices.IPDevDescr BuildIPDevDescr(byte[] packet, int packetsize, EndPoint endpoint)
+        static internal IPDevDescr BuildIPDevDescr(byte[] packet, int packetsize, EndPoint endpoint)
         {
             FlashVer version;
             UInt32 serial;
@@ -985,20 +974,13 @@ namespace ZennoRix.THC
             version = new FlashVer(Convertor.ToUInt32(packet, 4));
             serial = Convertor.ToUInt32(packet, 8);
             address = Convertor.ToUInt32(packet, 12);
-            address_reported = (address == 0) ? false : true;
+            address_reported = address != 0;
             if (!address_reported)
             {
                 address = Convertor.StringToUIntIp(((IPEndPoint)endpoint).Address.ToString());
             }
 
-            string[] verPart = new string[5];
-            verPart[0] = "Solberio KCA ";
-            verPart[1] = version.VerStr;
-            verPart[2] = " ";
-            verPart[3] = serial.ToString("X8");
-            verPart[4] = ") IP";
-
-            string t = String.Concat(verPart);
+            string t = "Solberio KCA " + version.VerStr + " " + serial.ToString("X8") + ") IP";
             return new IPDevDescr(t, new IPAddress(address), null, null, null, !address_reported);
         }
 
