@@ -52,8 +52,8 @@ namespace ZennoRix.THC
         //---------------------------------------------------------------
         private UInt16 get_u16(byte[] a_array, int a_index)
         {
-            return (UInt16)((UInt16)a_array[a_index] +
-                   (UInt16)(a_array[a_index + 1] << 8));
+            return (UInt16)(a_array[a_index] +
+                   (a_array[a_index + 1] << 8));
         }
         double ConvertToDouble(UInt32 value)
         {

@@ -33,36 +33,35 @@ namespace ZennoRix.THC
         #endregion
 
         #region Constructors
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public THCData(byte[] packet)
         {
             uint data = ReadUInt32(packet, 8);
-            raw = (uint)(data & 4095);
+            raw = data & 0xFFF;
 
             Voltage = ConvertInternalToDouble(ReadUInt32(packet, 12));
 
             Time = ReadUInt32(packet, 4);
 
-            MovementEnabled = (data & 4096) != 0;
+            MovementEnabled = (data & 0x1000) != 0;
 
-            RegulationEnabled = (data & 8192) != 0;
+            RegulationEnabled = (data & 0x2000) != 0;
 
-            PierceOver = (data & 262144) != 0;
+            PierceOver = (data & 0x40000) != 0;
 
-            ArcOK = (data & 32768) != 0;
+            ArcOK = (data & 0x8000) != 0;
 
-            TorchOn = (data & 16384) != 0;
+            TorchOn = (data & 0x4000) != 0;
 
-            MoveUP = (data & 65536) != 0;
+            MoveUP = (data & 0x10000) != 0;
 
-            MoveDOWN = (data & 131072) != 0;
+            MoveDOWN = (data & 0x20000) != 0;
 
             if (packet.Length > THCConstants.cMeasurementPackSize)
             {
-                uint C2Val = ReadUInt32(packet, 16);
-                CurrentMinRAW = (uint)(C2Val & 4095);
-                CurrentMaxRAW = (uint)((C2Val >> 12) & 4095);
-                Current = (uint)((C2Val >> 24) & 255);
+                uint currentData = ReadUInt32(packet, 16);
+                CurrentMinRAW = currentData & 0xFFF;
+                CurrentMaxRAW = (currentData >> 12) & 0xFFF;
+                Current = (currentData >> 24) & 0xFF;
             }
             else
             {
@@ -70,7 +69,6 @@ namespace ZennoRix.THC
             }
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private uint ReadUInt32(byte[] buffer, int offset)
         {
             return (uint)(buffer[offset] + (buffer[offset + 1] << 8) + (buffer[offset + 2] << 16) + (buffer[offset + 3] << 24));
@@ -78,25 +76,19 @@ namespace ZennoRix.THC
         #endregion
 
         #region Static Methods
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static double ConvertInternalToDouble(uint value)
         {
-            int num = 65536;
-            return (double)value / (double)num;
+            return (double)value / (1 << THCConstants.cTHCADCVoltSift);
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static double ConvertInternalOldToDouble(ushort value)
         {
-            int num = 16;
-            return (double)value / (double)num;
+            return (double)value / (1 << THCConstants.cTHCADCVoltSift_old);
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static uint ConvertDoubleToInternal(double value)
         {
-            int num = 65536;
-            return (uint)(value * (double)num);
+            return (uint)(value * (1 << THCConstants.cTHCADCVoltSift));
         }
         #endregion
     }

@@ -130,7 +130,7 @@ namespace ZennoRix.THC
         {
             if (LogOut != null)
             {
-                LogOut.Write((DateTime.Now.ToString("hh:mm:ss")+" ")); 
+                LogOut.Write(DateTime.Now.ToString("hh:mm:ss") + " "); 
             }
         }
         /// <summary>
